@@ -1,0 +1,324 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using System.IO;
+
+namespace TorneLio
+{
+    /// <summary>
+    /// Stores profiles in &lt;local path&gt;/FenvoRia/profiles.js as one JSON array, and each user's
+    /// downloads in &lt;local path&gt;/FenvoRia/&lt;email&gt;/downloads.js.
+    /// </summary>
+    public abstract class LocalData
+    {
+        public abstract string getLocalPath();
+        public EduSystemUser getProfile(string email)
+        {
+            var user = new EduSystemUser();
+            var json = getProfilesJson();
+            var obj = JArray.Parse(json);
+            foreach (var user2 in obj)
+            {
+                if ((string)user2["email"] == email)
+                {
+                    user.email = (string)user2["email"];
+                    user.passport = (string)user2["passport"];
+                    user.password = (string)user2["password"];
+                    user.fullName = (string)user2["fullName"];
+                    user.role = (string)user2["properties"]["role"];
+                    user.domain = "pribenex";
+                    break;
+                }
+
+            }
+            return user;
+        }
+
+        public List<EduSystemUser> getProfiles()
+        {
+            var users = new List<EduSystemUser>();
+
+            var json = getProfilesJson();
+            var obj = JArray.Parse(json);
+
+            foreach (var us in obj)
+            {
+                var user = new EduSystemUser();
+                user.email = (string)us["email"];
+                user.passport = (string)us["passport"];
+                user.password = (string)us["password"];
+                user.fullName = (string)us["fullName"];
+                user.role = (string)us["properties"]["role"];
+                user.domain = "pribenex";
+                users.Add(user);
+            }
+
+            return users;
+        }
+
+        public EduSystemUser updateProfile(string jsonString)
+        {
+            List<EduSystemUser> users = new List<EduSystemUser>();
+            var json = getProfilesJson();
+            var obj = JArray.Parse(json);
+
+            var jsonString2 = JArray.Parse(jsonString);
+            
+            var jsonObject2 = (JToken)jsonString2[0];
+            
+            string user = "";
+
+            foreach (var jsonObject in obj)
+            {
+                
+                user = (string)jsonObject["email"];
+                if (user != (string)jsonObject2["email"]) continue;
+                jsonObject["passport"] = (string)jsonObject2["passport"];
+                jsonObject["firstName"] = (string)jsonObject2["firstName"];
+                jsonObject["fullName"] = (string)jsonObject2["fullName"];
+                jsonObject["lastName"] = (string)jsonObject2["lastName"];
+                jsonObject["maidenName"] = (string)jsonObject2["maidenName"];
+                jsonObject["middleName"] = (string)jsonObject2["middleName"];
+                jsonObject["properties"]["grade"] = (string)jsonObject2["properties"]["grade"];
+                break;
+            }
+
+            saveProfilesJson(obj.ToString());
+
+            return getProfile(user);
+        }
+
+        public string getProfilesJson()
+        {
+            string profiles = "[]";
+
+            var user_file = Path.Combine(getLocalPath(), "FenvoRia");
+            if (!Directory.Exists(user_file))
+            {
+                Directory.CreateDirectory(user_file);
+            }
+            user_file = Path.Combine(user_file, "profiles.js");
+            if (!File.Exists(user_file))
+            {
+                File.WriteAllText(user_file, profiles, Encoding.UTF8);
+            }
+            profiles = File.ReadAllText(user_file, Encoding.UTF8);
+
+            return profiles;
+        }
+
+        public EduSystemUser addProfile(string jsonString)
+        {
+            // A one-element array such as [{...}] is unwrapped to the bare object by dropping the
+            // first and last characters, so any text after the closing bracket would be cut
+            // instead.
+            if (jsonString.StartsWith("[")) jsonString = jsonString.Substring(1, jsonString.Length - 2);
+
+            var obj = JToken.Parse(jsonString);
+            var email = (string)obj["email"];
+
+            var profiles = Path.Combine(Path.Combine(getLocalPath(), "FenvoRia"), "profiles.js");
+            if (!File.Exists(profiles))
+            {
+                File.WriteAllText(profiles, "[]", Encoding.UTF8);
+            }
+
+            var json = File.ReadAllText(profiles, Encoding.UTF8);
+            // This is a plain substring test on the whole file, so an email that appears inside
+            // another field or another address also sends the flow through deleteProfile.
+            if (json.Contains(email))
+            {
+                // Passing false keeps the file untouched and only returns the array text without
+                // this email; the new profile is then appended to that text, replacing the old
+                // entry.
+                json = deleteProfile(email, false);
+            }
+
+            // The array is extended as text: drop the closing "]", add ", " unless only "[" is
+            // left, then append the object and "]". For "[]" and {"a":1} the result is [{"a":1}].
+            json = json.Substring(0, json.Length - 1);
+            if (json.Length > 1) json += ", ";
+            json = json + jsonString + "]";
+
+            File.WriteAllText(profiles, json, Encoding.UTF8);
+
+            return this.getProfile(email);
+        }
+
+        internal void updateProfilePassword(EduSystemUser user)
+        {
+            var json = getProfilesJson();
+            var arr = JArray.Parse(json);
+
+            foreach(JToken us in arr) {
+                if((string)us["email"] == user.email)
+                {
+                    us["password"] = user.password;
+                    break;
+                }
+            }
+
+            this.saveProfilesJson(arr.ToString());
+        }
+
+        public string deleteProfile(string email, bool eraseDownloads = false)
+        {
+            var json = getProfilesJson();
+            var users = JArray.Parse(json);
+            var newUsers = JArray.Parse("[]");
+
+            foreach (var user in users)
+            {
+                if ((string)user["email"] != email) newUsers.Add(user);
+            }
+
+            if(eraseDownloads)
+            {
+                try
+                {
+                    // Only the folder named after the email holds the user's downloads, so
+                    // removing it leaves other users and profiles.js in place.
+                    var fenvoRia = Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", email });
+                    if(Directory.Exists(fenvoRia)) {
+                        Directory.Delete(fenvoRia, true);
+                    }
+                    // The shortened list is written only on this branch; with eraseDownloads false
+                    // the caller receives the text and must save it itself.
+                    this.saveProfilesJson(newUsers.ToString());
+                } catch(Exception ex) { }
+            }
+
+            return newUsers.ToString();
+        }
+
+        void saveProfilesJson(string json)
+        {
+
+            var profiles = Path.Combine(Path.Combine(getLocalPath(), "FenvoRia"), "profiles.js");
+            if (!File.Exists(profiles))
+            {
+                File.WriteAllText(profiles, "[]", Encoding.UTF8);
+            }
+
+            File.WriteAllText(profiles, json, Encoding.UTF8);
+
+        }
+
+        public string getDownloads(string username)
+        {
+            string downloads = "[]";
+
+            var user_file = Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", username });
+            if (!Directory.Exists(user_file))
+            {
+                Directory.CreateDirectory(user_file);
+            }
+            user_file = Path.Combine(user_file, "downloads.js");
+            if (!File.Exists(user_file))
+            {
+                File.WriteAllText(user_file, downloads, Encoding.UTF8);
+            }
+            downloads = File.ReadAllText(user_file, Encoding.UTF8);
+
+            // Escaped double quotes become single quotes, so lesson text reads back without
+            // backslash escapes; addDownload applies the same replacement before writing.
+            return downloads.Replace("\\\"", "'");
+        }
+
+        public bool lessonExists(string username, string lessonJson)
+        {
+            bool lessonExists = false;
+
+            var downloads = getDownloads(username);
+            var obj2 = JArray.Parse(lessonJson);
+            var jsonObject2 = (JToken)obj2[0];
+            var id = (string)jsonObject2["id"];
+
+            var obj = JArray.Parse(downloads);
+
+            foreach (var download in obj)
+            {
+                if ((string)download["id"] == id)
+                {
+                    lessonExists = true;
+                    break;
+                }
+            }
+            return lessonExists;
+        }
+
+        public void addDownload(string username, string jsonString)
+        {
+            jsonString = jsonString.Replace("\\\"", "'");
+
+            var download_file = Path.Combine(Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", username }), "downloads.js");
+
+            // Reading first also creates the user's folder and an empty "[]" file, so the write
+            // below has a directory to go to.
+            string downloads = this.getDownloads(username);
+
+            // Same text append as addProfile: "[]" plus {"id":"7"} gives [{"id":"7"}], and a
+            // second call puts ", " before the new object.
+            downloads = downloads.Substring(0, downloads.Length - 1);
+            if (downloads.Length > 1) downloads += ", ";
+            downloads = downloads + jsonString + "]";
+
+            File.WriteAllText(download_file, downloads, Encoding.UTF8);
+
+        }
+
+        public void deleteDownload(string username, string downloadId)
+        {
+            var download_file = Path.Combine(Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", username }), "downloads.js");
+
+            var downloadsjson = File.ReadAllText(download_file, Encoding.UTF8);
+            var downloadsArray = JArray.Parse(downloadsjson);
+
+
+            var index = -1;
+            for(int i = 0; i < downloadsArray.Count; i++)
+            {
+                // Returns at the first matching id, so if the same id was added twice, only the
+                // first entry is removed.
+                if(downloadsArray[i]["id"].ToString() == downloadId)
+                {
+                    index = i;
+                    break;
+                }
+            }
+            // An unknown id leaves both the list file and the disk untouched.
+            if (index < 0) return;
+            
+            downloadsArray.RemoveAt(index);
+
+            File.WriteAllText(download_file, downloadsArray.ToString(), Encoding.UTF8); 
+
+            // A null id makes Path.Combine end at the downloads folder, which still lets the call
+            // go ahead.
+            var downloadsFolder = Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", username, "downloads", downloadId ?? "" });
+            try {
+                File.Delete(downloadsFolder);
+            } catch {}
+        }
+        
+        public bool checkExpiration(DateTime expirationDate)
+        {
+            bool expired = false;
+            // Compares local time; when the date has passed, every profile and its download folder
+            // is erased, and the call still returns true on later calls.
+            if(DateTime.Now >= expirationDate) {
+                expired = true;
+                // getProfiles reads the list once up front, so deleting entries during the loop
+                // does not change what it iterates.
+                foreach(EduSystemUser user in getProfiles()) {
+                    deleteProfile(user.email, true);
+                }
+            }
+            return expired;
+        }
+
+    }
+}

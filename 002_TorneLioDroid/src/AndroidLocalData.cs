@@ -1,0 +1,15 @@
+using System;
+using Android.OS;
+using Android.Preferences;
+
+namespace TorneLio.Droid
+{
+    public class AndroidLocalData : LocalData
+    {
+        public override string getLocalPath()
+        {
+            // Returns the storage root without a trailing slash, unlike GetLocalUrl.
+            return global::Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
+        }
+    }
+}

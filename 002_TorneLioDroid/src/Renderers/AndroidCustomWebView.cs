@@ -1,0 +1,98 @@
+using System;
+using System.ComponentModel;
+using TorneLio;
+using Android.Content;
+using Android.Webkit;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using TorneLio.Droid.Renderers;
+
+namespace TorneLio.Droid.Renderers
+{
+    public class AndroidCustomWebView : WebViewRenderer
+    {
+        const string JavascriptFunction = "function invokeCSharpAction(data){jsBridge.invokeAction(data);}";
+        Context _context;
+
+        public AndroidCustomWebView(Context context) : base(context)
+        {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.WebView> e)
+        {
+            base.OnElementChanged(e);
+
+            if (e.OldElement != null)
+            {
+                Control.RemoveJavascriptInterface("jsBridge");
+            }
+
+            if (e.NewElement != null)
+            {
+                handleWebView();
+            }
+        }
+
+        protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            base.OnElementPropertyChanged(sender, e);
+
+            if (e.PropertyName == CustomWebView.UriProperty.PropertyName)
+            {
+                handleWebView();
+            }
+        }
+
+        void handleWebView()
+        {
+            var customWebView = this.Element as CustomWebView;
+            if (customWebView.Uri == null)
+                return;
+            string visitUrl = customWebView.Uri;
+            if (visitUrl.EndsWith("pdf"))
+            {
+                this.renderPdf();
+            }
+            else
+            {
+                if (visitUrl.Contains("http") && visitUrl.Contains("youtube"))
+                {
+                    if (visitUrl.Contains("/v/"))
+                    {
+                        var source = visitUrl.Split('/');
+                        visitUrl = "https://www.youtube.com/embed/" + source[source.Length - 1];
+                    }
+                    else if (visitUrl.Contains("v="))
+                    {
+                        var source = visitUrl.Split('=');
+                        visitUrl = "https://www.youtube.com/embed/" + source[1];
+                    }
+                           
+                }
+                Control.RemoveJavascriptInterface("jsBridge");
+                Control.Settings.AllowUniversalAccessFromFileURLs = false;
+                Control.LoadUrl(visitUrl);
+            }
+        }
+
+        private void renderPdf()
+        {
+            var customWebView = this.Element as CustomWebView;
+            if (customWebView.Uri == null)
+                return;
+
+            var docFilePath = customWebView.Uri;
+            Control.SetWebViewClient(new JavascriptWebViewClient($"javascript: {JavascriptFunction}"));
+            Control.AddJavascriptInterface(new JSBridge(this), "jsBridge");
+
+            docFilePath = docFilePath.Replace(EduSystemUser.currentUser.email, "FenvoRia/" + EduSystemUser.currentUser.email);
+
+            var _settingsPath = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
+            System.IO.File.Copy(docFilePath,
+            System.IO.Path.Combine(_settingsPath, "temp.pdf"), true);
+            Control.Settings.AllowUniversalAccessFromFileURLs = true;
+            var url = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
+            Control.LoadUrl("file://" + _settingsPath + "/web/viewer.html?file=../" + "temp.pdf");
+        }
+    }
+}
