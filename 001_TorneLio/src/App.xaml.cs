@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using Newtonsoft.Json;
-using static TorneLio.Views.MenuView;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 

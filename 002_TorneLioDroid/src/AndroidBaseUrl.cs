@@ -2,6 +2,8 @@ using System;
 using TorneLio.Droid;
 using Java.IO;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TorneLio.Droid.AndroidBaseUrl))]
+
 namespace TorneLio.Droid
 {
     /// <summary>

@@ -2,6 +2,8 @@ using Android.OS;
 using System.IO;
 using System.Text;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TorneLio.Droid.AndroidDashboardManager))]
+
 namespace TorneLio.Droid
 {
 	public class AndroidDashboardManager : DashboardManager

@@ -6,6 +6,8 @@ using Android.App;
 using Android.OS;
 using Acr.UserDialogs;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TorneLio.Droid.AndroidDownloader))]
+
 namespace TorneLio.Droid
 {
     public class AndroidDownloader : Downloader
@@ -36,20 +38,20 @@ namespace TorneLio.Droid
             string folderString = "downloads";
             switch (_currentDownloadItem.downloadType)
             {
-                case DownloadTypes.Types.KEY:
+                case DownloadTypes.Types.Key:
                     folderString = "keys";
                     break;
-                case DownloadTypes.Types.OVERVIEW:
+                case DownloadTypes.Types.Overview:
                     folderString = "overviews";
                     break;
-                case DownloadTypes.Types.SUMMARY:
+                case DownloadTypes.Types.Summary:
                     folderString = "summaries";
                     break;
 
             }
 
             // Files land under storage root, then the user's folder, then a per-type folder; any
-            // type not listed in the switch, multiplayer included, goes to "downloads".
+            // type not listed in the switch, the lesson included, goes to "downloads".
             string folderPath = System.IO.Path.Combine(baseDownload, user.userFolder, folderString);
             // A null id falls back to an empty name, so the path becomes the folder itself.
             string filePath = System.IO.Path.Combine(folderPath, _currentDownloadItem.id ?? "");
@@ -66,9 +68,9 @@ namespace TorneLio.Droid
                 File.WriteAllBytes(filePath, data);
             }
 
-            // Multiplayer downloads are recorded against the user's email after the write step,
+            // Lesson downloads are recorded against the user's email after the write step,
             // whether or not the file already existed.
-            if (_currentDownloadItem.downloadType == DownloadTypes.Types.MULTIPLAYER)
+            if (_currentDownloadItem.downloadType == DownloadTypes.Types.Lesson)
             {
                 new AndroidLocalData().addDownload(user.email, _downloadJson);
             }

@@ -1,6 +1,7 @@
 using System;
 using Android.OS;
-using Android.Preferences;
+
+[assembly: Xamarin.Forms.Dependency(typeof(TorneLio.Droid.AndroidLocalData))]
 
 namespace TorneLio.Droid
 {

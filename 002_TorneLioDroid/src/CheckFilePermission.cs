@@ -2,6 +2,8 @@ using Android.App;
 using Android.Content;
 using static TorneLio.Login;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TorneLio.Droid.CheckFilePermission))]
+
 namespace TorneLio.Droid
 {
     public class CheckFilePermission : ICheckFilePermission

@@ -6,7 +6,6 @@ using TorneLio.Droid.Renderers;
 using System;
 using Android.Content;
 using Android.Net;
-using Java.Net;
 
 namespace TorneLio.Droid
 

@@ -11,7 +11,6 @@ using Android.Webkit;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
-using static Android.Graphics.Bitmap;
 using Application = Xamarin.Forms.Application;
 using CookieContainer = System.Net.CookieContainer;
 using WebView = Android.Webkit.WebView;

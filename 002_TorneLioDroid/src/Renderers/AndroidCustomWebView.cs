@@ -7,6 +7,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using TorneLio.Droid.Renderers;
 
+[assembly: ExportRenderer(typeof(CustomWebView), typeof(AndroidCustomWebView))]
+
 namespace TorneLio.Droid.Renderers
 {
     public class AndroidCustomWebView : WebViewRenderer

@@ -1,6 +1,4 @@
 using Android.Content;
-using Android.Opengl;
-using Java.Util;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 using Android.Webkit;
@@ -10,6 +8,8 @@ using System.Net;
 using System.IO;
 using Environment = Android.OS.Environment;
 using WebView = Xamarin.Forms.WebView;
+
+[assembly: ExportRenderer(typeof(TorneLio.PDFView), typeof(TorneLio.Droid.Renderers.AndroidPDFViewRenderer))]
 
 namespace TorneLio.Droid.Renderers
 {
