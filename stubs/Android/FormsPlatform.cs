@@ -94,7 +94,6 @@ namespace Xamarin.Forms.Platform.Android
         public static int TabLayoutResource { get; set; }
         public static int ToolbarResource { get; set; }
 
-        readonly ConditionalWeakTable<WebView, WebViewRenderer> _renderers = new ConditionalWeakTable<WebView, WebViewRenderer>();
         readonly ModalNavigation _modal;
         Page _shown;
 
@@ -128,10 +127,10 @@ namespace Xamarin.Forms.Platform.Android
             page.IsPlatformEnabled = true;
             foreach (var webView in page.Descendants().OfType<WebView>())
             {
-                if (_renderers.TryGetValue(webView, out _))
+                if (Platform.GetRenderer(webView) != null)
                     continue;
                 var renderer = Registrar.Registered.GetHandlerForObject<WebViewRenderer>(webView, this) ?? new WebViewRenderer(this);
-                _renderers.Add(webView, renderer);
+                Platform.Renderers.Add(webView, renderer);
                 renderer.SetElement(webView);
             }
             page.SendAppearing();
@@ -181,6 +180,13 @@ namespace Xamarin.Forms.Platform.Android
             public Task PushAsync(Page page, bool animated) => throw new NotSupportedException();
             public void RemovePage(Page page) => throw new NotSupportedException();
         }
+    }
+
+    public static class Platform
+    {
+        internal static readonly ConditionalWeakTable<VisualElement, WebViewRenderer> Renderers = new ConditionalWeakTable<VisualElement, WebViewRenderer>();
+
+        public static WebViewRenderer GetRenderer(VisualElement element) => Renderers.TryGetValue(element, out var renderer) ? renderer : null;
     }
 
     public class ElementChangedEventArgs<TElement> : EventArgs where TElement : Element
