@@ -108,6 +108,18 @@ namespace TorneLio.Tests
             WaitForPage<Login>();
         }
 
+        public ImageButton ProfileButton(int index) =>
+            (ImageButton)((StackLayout)Find<StackLayout>("buttonsStackLayout").Children[index]).Children[0];
+
+        // Taps the profile and types its password.
+        public MainPage LogIn(string email, string password, string role = "teacher")
+        {
+            AddProfile(email, password, role);
+            Tap(ProfileButton(LocalData.getProfiles().FindIndex(u => u.email == email)));
+            WaitForPrompt().SetResult(password);
+            return WaitForPage<MainPage>();
+        }
+
         public void Dispose()
         {
             MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
