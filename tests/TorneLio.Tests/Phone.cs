@@ -48,11 +48,24 @@ namespace TorneLio.Tests
         public static void WaitFor(Func<bool> condition, string what)
         {
             var until = DateTime.Now.AddSeconds(15);
-            while (!condition())
+            while (!Holds(condition))
             {
                 if (DateTime.Now > until)
                     throw new TimeoutException("waited for " + what);
                 Thread.Sleep(20);
+            }
+        }
+
+        // A file the app is writing may be read half-written: that is "not yet".
+        static bool Holds(Func<bool> condition)
+        {
+            try
+            {
+                return condition();
+            }
+            catch (Exception ex) when (ex is IOException || ex is Newtonsoft.Json.JsonException)
+            {
+                return false;
             }
         }
 

@@ -69,6 +69,8 @@ namespace TorneLio.Droid.Renderers
 				var docFilePath = url.Replace(EduSystemUser.currentUser.email, "FenvoRia/" + EduSystemUser.currentUser.email);
 				docFilePath = WebUtility.UrlDecode(docFilePath);
 				var _settingsPath = Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
+				// The viewer's folder may not be unpacked yet (PreviewLesson does not wait for it).
+				Directory.CreateDirectory(_settingsPath);
 				File.Copy(docFilePath,
 				Path.Combine(_settingsPath, "temp.pdf"), true);
 				this.Control.Settings.AllowUniversalAccessFromFileURLs = true;
