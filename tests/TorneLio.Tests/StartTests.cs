@@ -26,6 +26,7 @@ namespace TorneLio.Tests
         {
             using var phone = new Phone();
             Assert.Equal(Permission.Granted, ContextCompat.CheckSelfPermission(phone.Activity, Android.Manifest.Permission.ReadExternalStorage));
+            Assert.Single(phone.Find<StackLayout>("buttonsStackLayout").Children);
             phone.AddProfile("ana@x.example", "pw");
 
             var buttons = phone.Find<StackLayout>("buttonsStackLayout").Children.Cast<StackLayout>()
