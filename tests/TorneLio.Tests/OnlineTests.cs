@@ -128,10 +128,10 @@ namespace TorneLio.Tests
         [Fact]
         public void Download_gives_a_teacher_every_part_and_a_student_the_lesson()
         {
-            foreach (var (email, parts) in new[] { ("ana@x.example", new[] { "downloads/L7", "guides/G3", "keys/L7", "summaries/L7" }), ("bea@x.example", new[] { "downloads/L7" }) })
+            foreach (var (email, role, parts) in new[] { ("ana@x.example", "teacher", new[] { "downloads/L7", "guides/G3", "keys/L7", "summaries/L7" }), ("bea@x.example", "student", new[] { "downloads/L7" }) })
             {
                 using var phone = NewPhone();
-                var main = phone.LogIn(email, "pw", email.StartsWith("bea") ? "student" : "teacher");
+                var main = phone.LogIn(email, "pw", role);
                 Catalog(main).TapLink("http://api.lesson-catalog.example/download/L7");
                 var folder = phone.UserFolder(email);
                 // Read, not getDownloads: that would write the file the app is about to write.

@@ -100,11 +100,10 @@ namespace TorneLio.Tests
             WaitFor(() =>
             {
                 lock (asked)
+                {
                     found = asked.FirstOrDefault(match);
-                if (found != null)
-                    lock (asked)
-                        asked.Remove(found);
-                return found != null;
+                    return found != null && asked.Remove(found);
+                }
             }, what);
             return found;
         }
