@@ -1,10 +1,5 @@
-using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using Portal;
 using Xamarin.Forms;
 using Xunit;
 
@@ -53,66 +48,6 @@ namespace TorneLio.Tests
             Phone.WaitFor(() => buttons.Children.Count == 1, "the shorter list");
             Assert.Equal("bea@x.example", Assert.Single(phone.LocalData.getProfiles()).email);
             Assert.False(Directory.Exists(phone.UserFolder("ana@x.example")));
-        }
-
-        [Fact]
-        public void Dashboard_shows_the_embedded_page_the_cached_one_or_the_server_one_whose_update_link_returns_to_login()
-        {
-            using (var phone = new Phone())
-            {
-                var main = phone.LogIn("ana@x.example", "pw");
-                Assert.Equal("file:///android_asset/html/Dashboard.html", Phone.Control(main.FindByName<WebView>("dashBoardWebView")).Url);
-            }
-
-            using (var phone = new Phone())
-            {
-                phone.AddProfile("bea@x.example", "pw");
-                Directory.CreateDirectory(phone.UserFolder("bea@x.example"));
-                File.WriteAllText(Path.Combine(phone.UserFolder("bea@x.example"), "Dashboard.html"), "<a href='http://app.portal.example/update-profile'>Perfil</a>");
-                var main = phone.LogIn("bea@x.example", "pw");
-                var dashboard = Phone.Control(main.FindByName<WebView>("dashBoardWebView"));
-                Assert.Contains("update-profile", dashboard.Html);
-
-                dashboard.TapLink("http://app.portal.example/update-profile");
-                phone.WaitForPage<Login>();
-                phone.WaitForAlert("Necesita estar conectado al Internet para actualizar su perfil.");
-                Assert.Equal("update-profile", App.loginReturnCommand);
-            }
-
-            // Online with no cached page: the dashboard server's page, over https through the
-            // server replacement, whose root only this test trusts.
-            var data = Path.Combine(Path.GetTempPath(), "tornelio-portal-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "files", "dashboard-api.example"));
-            File.WriteAllText(Path.Combine(data, "users.json"), "[{\"email\":\"cid@x.example\",\"passport\":\"P-3\",\"password\":\"pw\",\"fullName\":\"Cid\",\"properties\":{\"role\":\"teacher\",\"grade\":\"5\"}}]");
-            File.WriteAllText(Path.Combine(data, "files", "dashboard-api.example", "dashboard.html"), "<a href='http://app.portal.example/update-profile'>Portal</a>");
-            using var server = new PortalServer(data);
-            var root = X509Certificate2.CreateFromPem(File.ReadAllText(server.CaFile));
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
-            {
-                using var portalChain = new X509Chain();
-                portalChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                portalChain.ChainPolicy.CustomTrustStore.Add(root);
-                portalChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                return (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == 0 && portalChain.Build(new X509Certificate2(certificate));
-            };
-            try
-            {
-                using var phone = new Phone(server.ProxyUrl);
-                phone.AddProfile("cid@x.example", "pw", passport: "P-3");
-                Phone.Tap(phone.ProfileButton(0));
-                phone.WaitForPrompt().SetResult("pw");
-                var dashboard = Phone.Control(phone.WaitForPage<MainPage>().FindByName<WebView>("dashBoardWebView"));
-                Assert.Equal("<a href='http://app.portal.example/update-profile'>Portal</a>", dashboard.Html);
-
-                dashboard.TapLink("http://app.portal.example/update-profile");
-                var login = phone.WaitForPage<Login>();
-                Phone.WaitFor(() => Phone.Control(login.FindByName<WebView>("webView")).Url == "http://api.portal.example/panama/login?id=P-3", "the portal's profile page");
-            }
-            finally
-            {
-                ServicePointManager.ServerCertificateValidationCallback = null;
-                Directory.Delete(data, true);
-            }
         }
 
         [Fact]

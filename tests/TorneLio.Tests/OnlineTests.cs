@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using Portal;
 using Xamarin.Forms;
 using Xunit;
@@ -109,6 +112,58 @@ namespace TorneLio.Tests
                     phone.WaitForAlert("Necesita estar conectado al Internet " + message);
                     Assert.IsType<MainPage>(phone.Page);
                 }
+            }
+        }
+
+        [Fact]
+        public void Dashboard_shows_the_embedded_page_the_cached_one_or_the_server_one_whose_update_link_returns_to_login()
+        {
+            using (var phone = new Phone())
+            {
+                var main = phone.LogIn("ana@x.example", "pw");
+                Assert.Equal("file:///android_asset/html/Dashboard.html", Phone.Control(main.FindByName<WebView>("dashBoardWebView")).Url);
+            }
+
+            using (var phone = new Phone())
+            {
+                phone.AddProfile("bea@x.example", "pw");
+                Directory.CreateDirectory(phone.UserFolder("bea@x.example"));
+                File.WriteAllText(Path.Combine(phone.UserFolder("bea@x.example"), "Dashboard.html"), "<a href='http://app.portal.example/update-profile'>Perfil</a>");
+                var main = phone.LogIn("bea@x.example", "pw");
+                var dashboard = Phone.Control(main.FindByName<WebView>("dashBoardWebView"));
+                Assert.Contains("update-profile", dashboard.Html);
+
+                dashboard.TapLink("http://app.portal.example/update-profile");
+                phone.WaitForPage<Login>();
+                phone.WaitForAlert("Necesita estar conectado al Internet para actualizar su perfil.");
+                Assert.Equal("update-profile", App.loginReturnCommand);
+            }
+
+            // Online with no cached page: the dashboard server's page, over https through the
+            // server replacement, whose root only this test trusts.
+            Write("files/dashboard-api.example/dashboard.html", "<a href='http://app.portal.example/update-profile'>Portal</a>");
+            var root = X509Certificate2.CreateFromPem(File.ReadAllText(_server.CaFile));
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+            {
+                using var portalChain = new X509Chain();
+                portalChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                portalChain.ChainPolicy.CustomTrustStore.Add(root);
+                portalChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                return (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == 0 && portalChain.Build(new X509Certificate2(certificate));
+            };
+            try
+            {
+                using var phone = NewPhone();
+                var dashboard = Phone.Control(phone.LogIn("ana@x.example", "pw").FindByName<WebView>("dashBoardWebView"));
+                Assert.Equal("<a href='http://app.portal.example/update-profile'>Portal</a>", dashboard.Html);
+
+                dashboard.TapLink("http://app.portal.example/update-profile");
+                var login = phone.WaitForPage<Login>();
+                Phone.WaitFor(() => Phone.Control(login.FindByName<WebView>("webView")).Url == "http://api.portal.example/panama/login?id=P-1", "the portal's profile page");
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = null;
             }
         }
 
