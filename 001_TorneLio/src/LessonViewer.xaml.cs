@@ -278,7 +278,7 @@ namespace TorneLio
                         indexFile = "file://" + indexFile;
                     }
                 }
-                if (!File.Exists(indexFile))
+                if (!File.Exists(indexFile.Replace("file://", "")))
                 {
                     // If no index.html exists under the lesson-id folder, the "/" + lesson id
                     // segment is dropped and the path is used from the parent folder.

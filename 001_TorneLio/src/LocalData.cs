@@ -88,7 +88,7 @@ namespace TorneLio
 
             saveProfilesJson(obj.ToString());
 
-            return getProfile(user);
+            return getProfile((string)jsonObject2["email"]);
         }
 
         public string getProfilesJson()
@@ -185,10 +185,11 @@ namespace TorneLio
                     if(Directory.Exists(fenvoRia)) {
                         Directory.Delete(fenvoRia, true);
                     }
-                    // The shortened list is written only on this branch; with eraseDownloads false
-                    // the caller receives the text and must save it itself.
-                    this.saveProfilesJson(newUsers.ToString());
                 } catch(Exception ex) { }
+                // The shortened list is written only on this branch, even when the folder could
+                // not be removed; with eraseDownloads false the caller receives the text and must
+                // save it itself.
+                this.saveProfilesJson(newUsers.ToString());
             }
 
             return newUsers.ToString();

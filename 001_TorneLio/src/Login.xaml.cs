@@ -187,7 +187,7 @@ namespace TorneLio
             if (result?.Password == null || !result.Ok)
                 return;
 
-            if (result.Password != user.password)
+            if (!Utils.checkPassword(result.Password, user.password))
             {
                 if (Utils.hasInternet())
                 {
@@ -195,9 +195,9 @@ namespace TorneLio
                     {
                         using (var client = new WebClient())
                         {
-                            string html = "http://api.portal.example/security/login?Domain=edupanama"
-                                    + "&User=" + user.email
-                                    + "&Pin=" + result.Password;
+                            string html = "https://api.portal.example/security/login?Domain=edupanama"
+                                    + "&User=" + Uri.EscapeDataString(user.email)
+                                    + "&Pin=" + Uri.EscapeDataString(result.Password);
 
 
                             var uploadedFiles = client.DownloadData(html);
@@ -205,7 +205,7 @@ namespace TorneLio
 
                             if (data.ToLower().Contains("visa"))
                             {
-                                user.password = result.Password;
+                                user.password = Utils.hashPassword(result.Password);
 
                                 DependencyService.Get<LocalData>().updateProfilePassword(user);
                                 EduSystemUser.currentUser = user;
@@ -242,6 +242,12 @@ namespace TorneLio
                 }
 
                 return;
+            }
+
+            if (!Utils.isPasswordHash(user.password))
+            {
+                user.password = Utils.hashPassword(result.Password);
+                DependencyService.Get<LocalData>().updateProfilePassword(user);
             }
 
             EduSystemUser.currentUser = user;
@@ -309,9 +315,12 @@ namespace TorneLio
                 string id = JArray.Parse(data)[0]["passport"].ToString();
 
                 var cookieContainer = new CookieContainer();
-                var client = new HttpClient(new HttpClientHandler() { CookieContainer = cookieContainer });
-                var response = client.GetAsync(html + id).Result;
-                
+                using (var client = new HttpClient(new HttpClientHandler() { CookieContainer = cookieContainer }))
+                using (var response = await client.GetAsync(html + id))
+                {
+                    // Only the cookie that this login sets is used.
+                }
+
                 var uri = new Uri("http://portal.example");
 
                 var cookie = (Cookie)cookieContainer.GetCookies(uri)[0];
@@ -333,8 +342,19 @@ namespace TorneLio
                 Headers ={ { HttpRequestHeader.Cookie, savedCookie} }
                 
             };
-            webClient.DownloadDataCompleted += (object sender, DownloadDataCompletedEventArgs e) =>
+            webClient.DownloadDataCompleted += async (object sender, DownloadDataCompletedEventArgs e) =>
             {
+                webClient.Dispose();
+                if (e.Error != null)
+                {
+                    cancelAddProfile();
+                    if (update)
+                        await DisplayAlert("Actualizar Perfil", "Necesita estar conectado al Internet para actualizar su perfil.", "Ok");
+                    else
+                        await DisplayAlert("Crear usuario", "Necesita estar conectado al Internet para crear un usuario.", "Ok");
+                    return;
+                }
+
                 data = System.Text.Encoding.UTF8.GetString(e.Result, 0, e.Result.Length);
 
                 if (update)

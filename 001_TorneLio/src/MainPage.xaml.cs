@@ -55,7 +55,7 @@ namespace TorneLio
 
                 downloadsWebView.Source = Path.Combine(DependencyService.Get<IBaseUrl>().GetEmbededUrl(), "html/Downloads.html");
                 catalogWebView.Source =
-                    $"http://api.lesson-catalog.example/panama/login?id={EduSystemUser.currentUser.passport}";
+                    $"https://api.lesson-catalog.example/panama/login?id={EduSystemUser.currentUser.passport}";
                 catalogWebView.Navigating += catalogWebView_Navigating;
                 catalogWebView.Navigated += catalogWebView_Navigated;
 
@@ -390,7 +390,7 @@ namespace TorneLio
             if (_wasOffline)
             {
                 _wasOffline = false;
-                catalogWebView.Source = $"http://api.lesson-catalog.example/panama/login?id={EduSystemUser.currentUser.passport}";
+                catalogWebView.Source = $"https://api.lesson-catalog.example/panama/login?id={EduSystemUser.currentUser.passport}";
             }
             
             dashBoardWebView.IsVisible = false;

@@ -33,8 +33,9 @@ namespace TorneLio
 
                 // The viewer ships as an embedded resource; the name must match the
                 // namespace-qualified resource name exactly.
-                Stream zipStream = typeof(Utils).GetTypeInfo().Assembly.GetManifestResourceStream(resourcePrefix + "pdfjs.zip");
-                var zipPath = saveStreamAsFile(unzipFolderPath, zipStream, "pdfjs.zip");
+                string zipPath;
+                using (Stream zipStream = typeof(Utils).GetTypeInfo().Assembly.GetManifestResourceStream(resourcePrefix + "pdfjs.zip"))
+                    zipPath = saveStreamAsFile(unzipFolderPath, zipStream, "pdfjs.zip");
 
                 try
                 {
@@ -95,6 +96,38 @@ namespace TorneLio
         }
 
 
+        // Saved passwords are kept as "pbkdf2:<salt>:<hash>": PBKDF2 over the typed text with a
+        // random salt, so the typed text itself is never stored.
+        const string passwordHashPrefix = "pbkdf2:";
+
+        public static string hashPassword(string password, string salt = null)
+        {
+            byte[] saltBytes = new byte[16];
+            if (salt == null)
+                using (var random = RandomNumberGenerator.Create())
+                    random.GetBytes(saltBytes);
+            else
+                saltBytes = Convert.FromBase64String(salt);
+
+            using (var pbkdf2 = new Rfc2898DeriveBytes(password, saltBytes, 100000))
+                return passwordHashPrefix + Convert.ToBase64String(saltBytes) + ":" + Convert.ToBase64String(pbkdf2.GetBytes(20));
+        }
+
+        // A password saved before they were hashed is still the typed text: it is compared as
+        // such until Login saves it hashed.
+        public static bool isPasswordHash(string saved)
+        {
+            return saved != null && saved.StartsWith(passwordHashPrefix);
+        }
+
+        public static bool checkPassword(string password, string saved)
+        {
+            if (!isPasswordHash(saved))
+                return password == saved;
+            return hashPassword(password, saved.Split(':')[1]) == saved;
+        }
+
+
         /// <summary>
         /// UnZips a File
         /// </summary>
@@ -104,56 +137,54 @@ namespace TorneLio
         /// <param name="deleteZipFile">if true, will delete the zipfile after unzip.</param>
         public static void UnZipFiles(string zipPathAndFile, string outputFolder, string password, bool deleteZipFile = false)
         {
-            ZipInputStream s = new ZipInputStream(File.OpenRead(zipPathAndFile));
-
-            // An empty or null password leaves the stream unencrypted, so plain archives still
-            // open.
-            if (password != null && password != String.Empty)
-                s.Password = password;
-
-            ZipEntry theEntry;
-            while ((theEntry = s.GetNextEntry()) != null)
+            using (ZipInputStream s = new ZipInputStream(File.OpenRead(zipPathAndFile)))
             {
-                string directoryName = outputFolder;
-                string fileName = Path.GetFileName(theEntry.Name);
-                // Extraction always writes under outputFolder; entry paths are kept relative to
-                // it.
-                if (directoryName != "")
-                    Directory.CreateDirectory(directoryName);
+                // An empty or null password leaves the stream unencrypted, so plain archives still
+                // open.
+                if (password != null && password != String.Empty)
+                    s.Password = password;
 
-                // Directory entries (no file name) and any entry whose name contains ".ini" are
-                // skipped.
-                if (fileName != String.Empty && theEntry.Name.IndexOf(".ini") < 0)
+                ZipEntry theEntry;
+                while ((theEntry = s.GetNextEntry()) != null)
                 {
-                    string fullPath = Path.Combine(directoryName, theEntry.Name);
-                    // Entries whose path resolves outside the output folder, such as ones using
-                    // "..", are skipped silently.
-                    if (!isInsideFolder(directoryName, fullPath))
-                        continue;
+                    string directoryName = outputFolder;
+                    string fileName = Path.GetFileName(theEntry.Name);
+                    // Extraction always writes under outputFolder; entry paths are kept relative to
+                    // it.
+                    if (directoryName != "")
+                        Directory.CreateDirectory(directoryName);
 
-                    string fullDirPath = Path.GetDirectoryName(fullPath);
-                    if (!Directory.Exists(fullDirPath)) Directory.CreateDirectory(fullDirPath);
-
-                    FileStream streamWriter = File.Create(fullPath);
-                    int size = 2048;
-                    byte[] data = new byte[2048];
-                    while (true)
+                    // Directory entries (no file name) and any entry whose name contains ".ini" are
+                    // skipped.
+                    if (fileName != String.Empty && theEntry.Name.IndexOf(".ini") < 0)
                     {
-                        // Reads the current entry in 2048-byte chunks until the stream reports 0
-                        // bytes for the end of that entry.
-                        size = s.Read(data, 0, data.Length);
-                        if (size > 0)
-                            streamWriter.Write(data, 0, size);
-                        else
-                            break;
-                    }
+                        string fullPath = Path.Combine(directoryName, theEntry.Name);
+                        // Entries whose path resolves outside the output folder, such as ones using
+                        // "..", are skipped silently.
+                        if (!isInsideFolder(directoryName, fullPath))
+                            continue;
 
-                    streamWriter.Close();
-                    streamWriter.Dispose();
+                        string fullDirPath = Path.GetDirectoryName(fullPath);
+                        if (!Directory.Exists(fullDirPath)) Directory.CreateDirectory(fullDirPath);
+
+                        using (FileStream streamWriter = File.Create(fullPath))
+                        {
+                            int size = 2048;
+                            byte[] data = new byte[2048];
+                            while (true)
+                            {
+                                // Reads the current entry in 2048-byte chunks until the stream
+                                // reports 0 bytes for the end of that entry.
+                                size = s.Read(data, 0, data.Length);
+                                if (size > 0)
+                                    streamWriter.Write(data, 0, size);
+                                else
+                                    break;
+                            }
+                        }
+                    }
                 }
             }
-            s.Close();
-            s.Dispose();
 
 
             // Only removed after every entry has been processed.
@@ -241,10 +272,16 @@ namespace TorneLio
                 BackgroundColor = Color.FromRgb(0.8, 0.8, 0.8)
             };
 
+            // Only the first tap on Ok or Cancel answers: a second one, made before the page has
+            // closed, would pop again and complete the task twice.
+            var answered = false;
+
             // Pops the modal before completing the task so the awaiting caller resumes with the
             // page already dismissed.
             btnOk.Clicked += async (s, e) =>
             {
+                if (answered) return;
+                answered = true;
                 var result = txtInput.Text;
                 await navigation.PopModalAsync();
                 tcs.SetResult(result);
@@ -259,6 +296,8 @@ namespace TorneLio
 
             btnCancel.Clicked += async (s, e) =>
             {
+                if (answered) return;
+                answered = true;
                 await navigation.PopModalAsync();
                 // Null signals cancel; an empty string means OK was pressed with no text.
                 tcs.SetResult(null);

@@ -26,6 +26,14 @@ namespace TorneLio.Tests
             var main = phone.WaitForPage<MainPage>();
             Assert.Equal("Name of ana@x.example", main.FindByName<Label>("usernameLabel").Text);
             Assert.Equal("ana@x.example", EduSystemUser.currentUser.email);
+
+            // The password saved as typed is saved hashed from then on, and still opens.
+            Assert.NotEqual("pw", phone.LocalData.getProfile("ana@x.example").password);
+            phone.Navigation.PopAsync();
+            phone.WaitForPage<Login>();
+            Phone.Tap(phone.ProfileButton(0));
+            phone.WaitForPrompt().SetResult("pw");
+            phone.WaitForPage<MainPage>();
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace TorneLio.Tests
 
         public OnlineTests()
         {
-            Write("users.json", "[{\"email\":\"ana@x.example\",\"passport\":\"P-1\",\"password\":\"pw\",\"fullName\":\"Ana Ruiz\",\"firstName\":\"Ana\",\"properties\":{\"role\":\"teacher\",\"grade\":\"6\"}}," +
+            Write("users.json", "[{\"email\":\"ana@x.example\",\"passport\":\"P-1\",\"password\":\"pw+&1\",\"fullName\":\"Ana Ruiz\",\"firstName\":\"Ana\",\"properties\":{\"role\":\"teacher\",\"grade\":\"6\"}}," +
                 "{\"email\":\"bea@x.example\",\"passport\":\"P-2\",\"password\":\"pw\",\"fullName\":\"Bea\",\"properties\":{\"role\":\"student\",\"grade\":\"3\"}}]");
             Write("lessons/L7.json", "{\"id\":\"L7\",\"name\":\"Plantas\",\"url\":\"http://files.lesson-catalog.example/lessons/L7.zip\"," +
                 "\"key\":\"http://content.example/keys/L7.pdf\",\"summary\":\"http://content.example/summaries/L7.pdf\",\"overview\":\"http://content.example/guides/G3\"}");
@@ -26,6 +26,17 @@ namespace TorneLio.Tests
             foreach (var file in new[] { "files.lesson-catalog.example/lessons/L7.zip", "content.example/keys/L7.pdf", "content.example/summaries/L7.pdf", "content.example/guides/G3", "content.example/summary/L7" })
                 Write("files/" + file, "%PDF " + file);
             _server = new PortalServer(_data);
+            // The app reaches the https servers through the server replacement, whose root only
+            // these tests trust.
+            var root = X509Certificate2.CreateFromPem(File.ReadAllText(_server.CaFile));
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+            {
+                using var portalChain = new X509Chain();
+                portalChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                portalChain.ChainPolicy.CustomTrustStore.Add(root);
+                portalChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                return (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == 0 && portalChain.Build(new X509Certificate2(certificate));
+            };
         }
 
         void Write(string name, string text)
@@ -44,9 +55,11 @@ namespace TorneLio.Tests
             using var phone = NewPhone();
             phone.AddProfile("ana@x.example", "old");
             Phone.Tap(phone.ProfileButton(0));
-            phone.WaitForPrompt().SetResult("pw");
+            phone.WaitForPrompt().SetResult("pw+&1");
             phone.WaitForPage<MainPage>();
-            Assert.Equal("pw", phone.LocalData.getProfile("ana@x.example").password);
+            var saved = phone.LocalData.getProfile("ana@x.example").password;
+            Assert.DoesNotContain("pw+&1", saved);
+            Assert.True(Utils.checkPassword("pw+&1", saved));
 
             phone.Navigation.PopAsync();
             phone.WaitForPage<Login>();
@@ -75,6 +88,13 @@ namespace TorneLio.Tests
 
             Phone.Tap(phone.ProfileButton(0));
             Phone.WaitFor(() => webView.IsVisible, "the portal");
+            Phone.Control(webView).TapLink("http://api.portal.example/panama/profile?id=P-404");
+            phone.WaitForAlert("Necesita estar conectado al Internet para crear un usuario.");
+            Assert.Empty(phone.LocalData.getProfiles());
+            Assert.Equal("about:blank", Phone.Control(webView).Url);
+
+            Phone.Tap(phone.ProfileButton(0));
+            Phone.WaitFor(() => webView.IsVisible, "the portal");
             Phone.Control(webView).TapLink("http://api.portal.example/panama/profile?id=P-2");
             Phone.WaitFor(() => phone.Find<StackLayout>("buttonsStackLayout").Children.Count == 2, "the new profile");
             var bea = Assert.Single(phone.LocalData.getProfiles());
@@ -99,7 +119,7 @@ namespace TorneLio.Tests
                 Phone.WaitFor(() => Phone.Control(webView).Url == "http://api.portal.example/panama/login?id=P-1", "the portal");
                 Phone.Control(webView).TapLink("http://api.portal.example/panama/profile?id=P-1");
                 Phone.WaitFor(() => phone.LocalData.getProfile("ana@x.example").fullName == "Ana Ruiz", "the updated profile");
-                Assert.Equal("pw", phone.LocalData.getProfile("ana@x.example").password);
+                Assert.True(Utils.checkPassword("pw", phone.LocalData.getProfile("ana@x.example").password));
             }
 
             using (var phone = new Phone())
@@ -139,31 +159,16 @@ namespace TorneLio.Tests
                 Assert.Equal("update-profile", App.loginReturnCommand);
             }
 
-            // Online with no cached page: the dashboard server's page, over https through the
-            // server replacement, whose root only this test trusts.
+            // Online with no cached page: the dashboard server's page, over https.
             Write("files/dashboard-api.example/dashboard.html", "<a href='http://app.portal.example/update-profile'>Portal</a>");
-            var root = X509Certificate2.CreateFromPem(File.ReadAllText(_server.CaFile));
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+            using (var phone = NewPhone())
             {
-                using var portalChain = new X509Chain();
-                portalChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                portalChain.ChainPolicy.CustomTrustStore.Add(root);
-                portalChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                return (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == 0 && portalChain.Build(new X509Certificate2(certificate));
-            };
-            try
-            {
-                using var phone = NewPhone();
                 var dashboard = Phone.Control(phone.LogIn("ana@x.example", "pw").FindByName<WebView>("dashBoardWebView"));
                 Assert.Equal("<a href='http://app.portal.example/update-profile'>Portal</a>", dashboard.Html);
 
                 dashboard.TapLink("http://app.portal.example/update-profile");
                 var login = phone.WaitForPage<Login>();
                 Phone.WaitFor(() => Phone.Control(login.FindByName<WebView>("webView")).Url == "http://api.portal.example/panama/login?id=P-1", "the portal's profile page");
-            }
-            finally
-            {
-                ServicePointManager.ServerCertificateValidationCallback = null;
             }
         }
 
@@ -172,7 +177,7 @@ namespace TorneLio.Tests
         {
             using var phone = NewPhone();
             var main = phone.LogIn("ana@x.example", "pw");
-            Assert.Equal("http://api.lesson-catalog.example/panama/login?id=P-1", Catalog(main).Url);
+            Assert.Equal("https://api.lesson-catalog.example/panama/login?id=P-1", Catalog(main).Url);
 
             Phone.Tap(main.FindByName<ImageButton>("catalogButton"));
             Assert.True(main.FindByName<WebView>("catalogWebView").IsVisible);
@@ -228,6 +233,11 @@ namespace TorneLio.Tests
             var main = phone.LogIn("ana@x.example", "pw");
             var viewerUrl = $"file://{phone.Storage}/pdfjs/web/viewer.html?file=../temp.pdf";
 
+            Catalog(main).TapLink("http://content.example/summary/L9");
+            var missing = phone.WaitForPage<PreviewLesson>();
+            phone.Navigation.PopAsync();
+            phone.WaitForPage<MainPage>();
+
             Catalog(main).TapLink("http://content.example/summary/L7");
             var summary = phone.WaitForPage<PreviewLesson>();
             Phone.WaitFor(() => Phone.Control(summary.FindByName<PDFView>("pdfView")).Url == viewerUrl, "the summary");
@@ -246,10 +256,12 @@ namespace TorneLio.Tests
             Assert.NotSame(preview, nested);
             Phone.WaitFor(() => Phone.Control(nested.FindByName<PDFView>("pdfView")).Url == viewerUrl, "the nested pdf");
             Assert.Equal("%PDF content.example/keys/L7.pdf", File.ReadAllText(Path.Combine(phone.Storage, "pdfjs", "temp.pdf")));
+            Assert.Null(Phone.Control(missing.FindByName<PDFView>("pdfView")).Url);
         }
 
         public void Dispose()
         {
+            ServicePointManager.ServerCertificateValidationCallback = null;
             _server.Dispose();
             Directory.Delete(_data, true);
         }

@@ -61,13 +61,13 @@ namespace TorneLio.Droid.Renderers
                 {
                     if (visitUrl.Contains("/v/"))
                     {
-                        var source = visitUrl.Split('/');
+                        var source = visitUrl.Split('?')[0].Split('/');
                         visitUrl = "https://www.youtube.com/embed/" + source[source.Length - 1];
                     }
                     else if (visitUrl.Contains("v="))
                     {
                         var source = visitUrl.Split('=');
-                        visitUrl = "https://www.youtube.com/embed/" + source[1];
+                        visitUrl = "https://www.youtube.com/embed/" + source[1].Split('&')[0];
                     }
                            
                 }
@@ -87,12 +87,27 @@ namespace TorneLio.Droid.Renderers
             Control.SetWebViewClient(new JavascriptWebViewClient($"javascript: {JavascriptFunction}"));
             Control.AddJavascriptInterface(new JSBridge(this), "jsBridge");
 
+            var _settingsPath = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
+            Control.Settings.AllowUniversalAccessFromFileURLs = true;
+            if (docFilePath.StartsWith("http"))
+            {
+                // A document on the web is fetched into the viewer's folder, where a local one is
+                // copied; one that could not be fetched is not shown.
+                var client = new System.Net.WebClient();
+                client.DownloadFileCompleted += (s, args) =>
+                {
+                    client.Dispose();
+                    if (args.Error == null)
+                        Control.LoadUrl("file://" + _settingsPath + "/web/viewer.html?file=../" + "temp.pdf");
+                };
+                client.DownloadFileAsync(new Uri(docFilePath), System.IO.Path.Combine(_settingsPath, "temp.pdf"));
+                return;
+            }
+
             docFilePath = docFilePath.Replace(EduSystemUser.currentUser.email, "FenvoRia/" + EduSystemUser.currentUser.email);
 
-            var _settingsPath = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
             System.IO.File.Copy(docFilePath,
             System.IO.Path.Combine(_settingsPath, "temp.pdf"), true);
-            Control.Settings.AllowUniversalAccessFromFileURLs = true;
             var url = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
             Control.LoadUrl("file://" + _settingsPath + "/web/viewer.html?file=../" + "temp.pdf");
         }

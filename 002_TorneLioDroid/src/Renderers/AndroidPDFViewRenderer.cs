@@ -43,6 +43,10 @@ namespace TorneLio.Droid.Renderers
 
 				wc.DownloadDataCompleted += (object s, DownloadDataCompletedEventArgs args) =>
 				{
+					wc.Dispose();
+					// A document that could not be fetched leaves the viewer empty.
+					if (args.Error != null)
+						return;
 					var filename = "temp.pdf";
 					var currentUser = EduSystemUser.currentUser;
 					string _settingsPath = Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
@@ -60,7 +64,6 @@ namespace TorneLio.Droid.Renderers
 					this.Control.LoadUrl(url);
 
 				};
-				wc.OpenRead(url);
 				wc.DownloadDataAsync(new Uri(url));
 			}
 			else
