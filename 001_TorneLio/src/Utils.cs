@@ -102,12 +102,15 @@ namespace TorneLio
 
         public static string hashPassword(string password, string salt = null)
         {
-            byte[] saltBytes = new byte[16];
-            if (salt == null)
+            byte[] saltBytes;
+            if (salt != null)
+                saltBytes = Convert.FromBase64String(salt);
+            else
+            {
+                saltBytes = new byte[16];
                 using (var random = RandomNumberGenerator.Create())
                     random.GetBytes(saltBytes);
-            else
-                saltBytes = Convert.FromBase64String(salt);
+            }
 
             using (var pbkdf2 = new Rfc2898DeriveBytes(password, saltBytes, 100000))
                 return passwordHashPrefix + Convert.ToBase64String(saltBytes) + ":" + Convert.ToBase64String(pbkdf2.GetBytes(20));

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Linq;
+using Xamarin.Forms;
 using Xunit;
 
 namespace TorneLio.Tests
@@ -94,6 +95,22 @@ namespace TorneLio.Tests
             Assert.Equal("<p>a</p>", File.ReadAllText(Path.Combine(temp, "content/a/index.html")));
             Assert.True(File.Exists(Path.Combine(temp, "manifest.json")));
             Assert.False(File.Exists(Path.Combine(phone.Storage, "escape.txt")));
+        }
+
+        [Fact]
+        public void Password_box_answers_only_its_first_tap()
+        {
+            using var phone = new Phone();
+            var answer = Utils.showPasswordInputBox(phone.Navigation);
+            var box = (ContentPage)Assert.Single(phone.Navigation.ModalStack);
+            var buttons = ((StackLayout)((StackLayout)box.Content).Children[3]).Children;
+
+            // Ok, then Cancel before the box has closed.
+            Phone.Tap(buttons[0]);
+            Phone.Tap(buttons[1]);
+            Assert.Equal("", answer.Result);
+            Assert.Empty(phone.Navigation.ModalStack);
+            Assert.IsType<Login>(phone.Page);
         }
 
         // A lesson archive as the portal makes it: ZipCrypto, password from the file's name.
