@@ -88,6 +88,8 @@ namespace TorneLio.Droid.Renderers
             Control.AddJavascriptInterface(new JSBridge(this), "jsBridge");
 
             var _settingsPath = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
+            var tempPdf = System.IO.Path.Combine(_settingsPath, "temp.pdf");
+            var viewerUrl = "file://" + _settingsPath + "/web/viewer.html?file=../" + "temp.pdf";
             Control.Settings.AllowUniversalAccessFromFileURLs = true;
             if (docFilePath.StartsWith("http"))
             {
@@ -98,18 +100,17 @@ namespace TorneLio.Droid.Renderers
                 {
                     client.Dispose();
                     if (args.Error == null)
-                        Control.LoadUrl("file://" + _settingsPath + "/web/viewer.html?file=../" + "temp.pdf");
+                        Control.LoadUrl(viewerUrl);
                 };
-                client.DownloadFileAsync(new Uri(docFilePath), System.IO.Path.Combine(_settingsPath, "temp.pdf"));
+                client.DownloadFileAsync(new Uri(docFilePath), tempPdf);
                 return;
             }
 
             docFilePath = docFilePath.Replace(EduSystemUser.currentUser.email, "FenvoRia/" + EduSystemUser.currentUser.email);
 
-            System.IO.File.Copy(docFilePath,
-            System.IO.Path.Combine(_settingsPath, "temp.pdf"), true);
+            System.IO.File.Copy(docFilePath, tempPdf, true);
             var url = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
-            Control.LoadUrl("file://" + _settingsPath + "/web/viewer.html?file=../" + "temp.pdf");
+            Control.LoadUrl(viewerUrl);
         }
     }
 }
