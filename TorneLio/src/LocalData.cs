@@ -19,16 +19,16 @@ namespace TorneLio
         {
             var user = new EduSystemUser();
             var json = getProfilesJson();
-            var obj = JArray.Parse(json);
-            foreach (var user2 in obj)
+            var profiles = JArray.Parse(json);
+            foreach (var profile in profiles)
             {
-                if ((string)user2["email"] == email)
+                if ((string)profile["email"] == email)
                 {
-                    user.email = (string)user2["email"];
-                    user.passport = (string)user2["passport"];
-                    user.password = (string)user2["password"];
-                    user.fullName = (string)user2["fullName"];
-                    user.role = (string)user2["properties"]["role"];
+                    user.email = (string)profile["email"];
+                    user.passport = (string)profile["passport"];
+                    user.password = (string)profile["password"];
+                    user.fullName = (string)profile["fullName"];
+                    user.role = (string)profile["properties"]["role"];
                     user.domain = "pribenex";
                     break;
                 }
@@ -42,16 +42,16 @@ namespace TorneLio
             var users = new List<EduSystemUser>();
 
             var json = getProfilesJson();
-            var obj = JArray.Parse(json);
+            var profiles = JArray.Parse(json);
 
-            foreach (var us in obj)
+            foreach (var profile in profiles)
             {
                 var user = new EduSystemUser();
-                user.email = (string)us["email"];
-                user.passport = (string)us["passport"];
-                user.password = (string)us["password"];
-                user.fullName = (string)us["fullName"];
-                user.role = (string)us["properties"]["role"];
+                user.email = (string)profile["email"];
+                user.passport = (string)profile["passport"];
+                user.password = (string)profile["password"];
+                user.fullName = (string)profile["fullName"];
+                user.role = (string)profile["properties"]["role"];
                 user.domain = "pribenex";
                 users.Add(user);
             }
@@ -61,51 +61,50 @@ namespace TorneLio
 
         public EduSystemUser updateProfile(string jsonString)
         {
-            List<EduSystemUser> users = new List<EduSystemUser>();
             var json = getProfilesJson();
-            var obj = JArray.Parse(json);
+            var profiles = JArray.Parse(json);
 
-            var jsonString2 = JArray.Parse(jsonString);
+            var updatedProfiles = JArray.Parse(jsonString);
             
-            var jsonObject2 = (JToken)jsonString2[0];
+            var updatedProfile = updatedProfiles[0];
             
-            string user = "";
+            string email = "";
 
-            foreach (var jsonObject in obj)
+            foreach (var profile in profiles)
             {
                 
-                user = (string)jsonObject["email"];
-                if (user != (string)jsonObject2["email"]) continue;
-                jsonObject["passport"] = (string)jsonObject2["passport"];
-                jsonObject["firstName"] = (string)jsonObject2["firstName"];
-                jsonObject["fullName"] = (string)jsonObject2["fullName"];
-                jsonObject["lastName"] = (string)jsonObject2["lastName"];
-                jsonObject["maidenName"] = (string)jsonObject2["maidenName"];
-                jsonObject["middleName"] = (string)jsonObject2["middleName"];
-                jsonObject["properties"]["grade"] = (string)jsonObject2["properties"]["grade"];
+                email = (string)profile["email"];
+                if (email != (string)updatedProfile["email"]) continue;
+                profile["passport"] = (string)updatedProfile["passport"];
+                profile["firstName"] = (string)updatedProfile["firstName"];
+                profile["fullName"] = (string)updatedProfile["fullName"];
+                profile["lastName"] = (string)updatedProfile["lastName"];
+                profile["maidenName"] = (string)updatedProfile["maidenName"];
+                profile["middleName"] = (string)updatedProfile["middleName"];
+                profile["properties"]["grade"] = (string)updatedProfile["properties"]["grade"];
                 break;
             }
 
-            saveProfilesJson(obj.ToString());
+            saveProfilesJson(profiles.ToString());
 
-            return getProfile((string)jsonObject2["email"]);
+            return getProfile((string)updatedProfile["email"]);
         }
 
         public string getProfilesJson()
         {
             string profiles = "[]";
 
-            var user_file = Path.Combine(getLocalPath(), "FenvoRia");
-            if (!Directory.Exists(user_file))
+            var appFolder = Path.Combine(getLocalPath(), Constants.APP_FOLDER);
+            if (!Directory.Exists(appFolder))
             {
-                Directory.CreateDirectory(user_file);
+                Directory.CreateDirectory(appFolder);
             }
-            user_file = Path.Combine(user_file, "profiles.js");
-            if (!File.Exists(user_file))
+            var profilesFile = Path.Combine(appFolder, Constants.PROFILES_FILENAME);
+            if (!File.Exists(profilesFile))
             {
-                File.WriteAllText(user_file, profiles, Encoding.UTF8);
+                File.WriteAllText(profilesFile, profiles, Encoding.UTF8);
             }
-            profiles = File.ReadAllText(user_file, Encoding.UTF8);
+            profiles = File.ReadAllText(profilesFile, Encoding.UTF8);
 
             return profiles;
         }
@@ -120,7 +119,7 @@ namespace TorneLio
             var obj = JToken.Parse(jsonString);
             var email = (string)obj["email"];
 
-            var profiles = Path.Combine(Path.Combine(getLocalPath(), "FenvoRia"), "profiles.js");
+            var profiles = Path.Combine(Path.Combine(getLocalPath(), Constants.APP_FOLDER), Constants.PROFILES_FILENAME);
             if (!File.Exists(profiles))
             {
                 File.WriteAllText(profiles, "[]", Encoding.UTF8);
@@ -181,9 +180,9 @@ namespace TorneLio
                 {
                     // Only the folder named after the email holds the user's downloads, so
                     // removing it leaves other users and profiles.js in place.
-                    var fenvoRia = Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", email });
-                    if(Directory.Exists(fenvoRia)) {
-                        Directory.Delete(fenvoRia, true);
+                    var userFolder = Path.Combine(new string[] { this.getLocalPath(), Constants.APP_FOLDER, email });
+                    if(Directory.Exists(userFolder)) {
+                        Directory.Delete(userFolder, true);
                     }
                 } catch(Exception ex) { }
                 // The shortened list is written only on this branch, even when the folder could
@@ -198,7 +197,7 @@ namespace TorneLio
         void saveProfilesJson(string json)
         {
 
-            var profiles = Path.Combine(Path.Combine(getLocalPath(), "FenvoRia"), "profiles.js");
+            var profiles = Path.Combine(Path.Combine(getLocalPath(), Constants.APP_FOLDER), Constants.PROFILES_FILENAME);
             if (!File.Exists(profiles))
             {
                 File.WriteAllText(profiles, "[]", Encoding.UTF8);
@@ -212,17 +211,17 @@ namespace TorneLio
         {
             string downloads = "[]";
 
-            var user_file = Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", username });
-            if (!Directory.Exists(user_file))
+            var userFolder = Path.Combine(new string[] { this.getLocalPath(), Constants.APP_FOLDER, username });
+            if (!Directory.Exists(userFolder))
             {
-                Directory.CreateDirectory(user_file);
+                Directory.CreateDirectory(userFolder);
             }
-            user_file = Path.Combine(user_file, "downloads.js");
-            if (!File.Exists(user_file))
+            var downloadsFile = Path.Combine(userFolder, Constants.DOWNLOADS_FILENAME);
+            if (!File.Exists(downloadsFile))
             {
-                File.WriteAllText(user_file, downloads, Encoding.UTF8);
+                File.WriteAllText(downloadsFile, downloads, Encoding.UTF8);
             }
-            downloads = File.ReadAllText(user_file, Encoding.UTF8);
+            downloads = File.ReadAllText(downloadsFile, Encoding.UTF8);
 
             // Escaped double quotes become single quotes, so lesson text reads back without
             // backslash escapes; addDownload applies the same replacement before writing.
@@ -234,13 +233,13 @@ namespace TorneLio
             bool lessonExists = false;
 
             var downloads = getDownloads(username);
-            var obj2 = JArray.Parse(lessonJson);
-            var jsonObject2 = (JToken)obj2[0];
-            var id = (string)jsonObject2["id"];
+            var lessons = JArray.Parse(lessonJson);
+            var lesson = lessons[0];
+            var id = (string)lesson["id"];
 
-            var obj = JArray.Parse(downloads);
+            var downloadsArray = JArray.Parse(downloads);
 
-            foreach (var download in obj)
+            foreach (var download in downloadsArray)
             {
                 if ((string)download["id"] == id)
                 {
@@ -255,7 +254,7 @@ namespace TorneLio
         {
             jsonString = jsonString.Replace("\\\"", "'");
 
-            var download_file = Path.Combine(Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", username }), "downloads.js");
+            var download_file = Path.Combine(Path.Combine(new string[] { this.getLocalPath(), Constants.APP_FOLDER, username }), Constants.DOWNLOADS_FILENAME);
 
             // Reading first also creates the user's folder and an empty "[]" file, so the write
             // below has a directory to go to.
@@ -273,7 +272,7 @@ namespace TorneLio
 
         public void deleteDownload(string username, string downloadId)
         {
-            var download_file = Path.Combine(Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", username }), "downloads.js");
+            var download_file = Path.Combine(Path.Combine(new string[] { this.getLocalPath(), Constants.APP_FOLDER, username }), Constants.DOWNLOADS_FILENAME);
 
             var downloadsjson = File.ReadAllText(download_file, Encoding.UTF8);
             var downloadsArray = JArray.Parse(downloadsjson);
@@ -299,9 +298,9 @@ namespace TorneLio
 
             // A null id makes Path.Combine end at the downloads folder, which still lets the call
             // go ahead.
-            var downloadsFolder = Path.Combine(new string[] { this.getLocalPath(), "FenvoRia", username, "downloads", downloadId ?? "" });
+            var lessonFile = Path.Combine(new string[] { this.getLocalPath(), Constants.APP_FOLDER, username, "downloads", downloadId ?? "" });
             try {
-                File.Delete(downloadsFolder);
+                File.Delete(lessonFile);
             } catch {}
         }
         
