@@ -42,11 +42,6 @@ namespace TorneLio
             // load lesson json from downloads folder
             unzipLesson(id);
 
-			string truncatedLessonName = "- Lección " + _lessonName;
-			if(truncatedLessonName.Length > 20){
-				truncatedLessonName = truncatedLessonName.Substring(0, 17) + "...";
-			}
-            // The title label shows the full, untruncated name.
             titleLabel.Text = "- Lección " + _lessonName;
 
             // Barra de Titulo para android
@@ -98,18 +93,18 @@ namespace TorneLio
             _tempFolder = Utils.unzipLesson(lessonPath);
 
             // read json file
-            string jsonFilePath = Path.Combine(_tempFolder, "manifest.json");
+            string manifestPath = Path.Combine(_tempFolder, "manifest.json");
             // Both manifest.json and metadata.json must exist in the unzipped folder and be UTF-8
             // JSON.
-            string jsonString = File.ReadAllText(jsonFilePath, System.Text.Encoding.UTF8);
-            JObject jsonArray = JObject.Parse(jsonString);
-            JArray itemsArray = jsonArray["Items"] as JArray;
+            string manifestJson = File.ReadAllText(manifestPath, System.Text.Encoding.UTF8);
+            JObject manifest = JObject.Parse(manifestJson);
+            JArray itemsArray = manifest["Items"] as JArray;
 
             // Read metadata.json file
-            string jsonFilePath2 = Path.Combine(_tempFolder, "metadata.json");
-            string jsonString2 = File.ReadAllText(jsonFilePath2, System.Text.Encoding.UTF8);
-            JObject jsonArray2 = JObject.Parse(jsonString2);
-            JToken lessonToken = jsonArray2["Lesson"];
+            string metadataPath = Path.Combine(_tempFolder, "metadata.json");
+            string metadataJson = File.ReadAllText(metadataPath, System.Text.Encoding.UTF8);
+            JObject metadata = JObject.Parse(metadataJson);
+            JToken lessonToken = metadata["Lesson"];
 
             // The lesson name is the first Title of the first Header entry. Missing keys throw
             // here before any menu is built.
@@ -145,16 +140,16 @@ namespace TorneLio
             // Create lesson items menu
             for (int i = 0; i < _lessonItems.Count; i++)
             {
-                string str = "lesson_content_document.png";
+                string icon = "lesson_content_document.png";
                 // Icon types are compared in lower case here, but showItem matches "SiteFile" and
                 // "WebPage" exactly.
                 switch (_lessonItems[i].type.ToLower())
                 {
                     case "file":
                     case "unknown":
-                        str = "pdf_document.png"; break;
+                        icon = "pdf_document.png"; break;
                     case "website":
-                        str = "website_document.png"; break;
+                        icon = "website_document.png"; break;
                     default:
                         break;
                 }
@@ -162,14 +157,14 @@ namespace TorneLio
                 if (_lessonItems[i].path.StartsWith("http") || _lessonItems[i].path.StartsWith("www") || _lessonItems[i].path.StartsWith("m."))
                 {
                     // is url
-                    str = "website_document.png";
+                    icon = "website_document.png";
                 }
 
                 ImageButton imgButton = new ImageButton()
                 {
                     HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions = LayoutOptions.Start,
-                    Source = str,
+                    Source = icon,
                     BackgroundColor = Color.Transparent,
                     ClassId = i.ToString(),
                     Padding = new Thickness(10, 5)

@@ -195,13 +195,13 @@ namespace TorneLio
                     {
                         using (var client = new WebClient())
                         {
-                            string html = "https://api.portal.example/security/login?Domain=edupanama"
+                            string loginUrl = "https://api.portal.example/security/login?Domain=edupanama"
                                     + "&User=" + Uri.EscapeDataString(user.email)
                                     + "&Pin=" + Uri.EscapeDataString(result.Password);
 
 
-                            var uploadedFiles = client.DownloadData(html);
-                            string data = Encoding.UTF8.GetString(uploadedFiles);
+                            var response = client.DownloadData(loginUrl);
+                            string data = Encoding.UTF8.GetString(response);
 
                             if (data.ToLower().Contains("visa"))
                             {
@@ -307,23 +307,22 @@ namespace TorneLio
             if (App.isIOS)
             {
 
-                string returnedString = await webView.EvaluateJavaScriptAsync("(function() { return (document.getElementsByTagName('pre')[0].innerHTML); })();");
-                data = returnedString;
+                data = await webView.EvaluateJavaScriptAsync("(function() { return (document.getElementsByTagName('pre')[0].innerHTML); })();");
                 data = data.Replace("\\", "");
 
-                string html = "http://api.portal.example/panama/login?id=";
+                string loginUrl = "http://api.portal.example/panama/login?id=";
                 string id = JArray.Parse(data)[0]["passport"].ToString();
 
                 var cookieContainer = new CookieContainer();
                 using (var client = new HttpClient(new HttpClientHandler() { CookieContainer = cookieContainer }))
-                using (var response = await client.GetAsync(html + id))
+                using (var response = await client.GetAsync(loginUrl + id))
                 {
                     // Only the cookie that this login sets is used.
                 }
 
                 var uri = new Uri("http://portal.example");
 
-                var cookie = (Cookie)cookieContainer.GetCookies(uri)[0];
+                var cookie = cookieContainer.GetCookies(uri)[0];
                 DependencyService.Get<Downloader>().setCookie(cookie.Name + "=" + cookie.Value);
 
                 if (update)

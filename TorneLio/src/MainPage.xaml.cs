@@ -105,7 +105,7 @@ namespace TorneLio
 
         private void _downloader_onDownloadProgress(object sender, downloadProgressEventArgs e)
         {
-            double progress = ((((double) e.progress) / ((double) e.total)) * 100);
+            double progress = (double) e.progress / e.total * 100;
             downloadTitleLabel.Text = e.title;
             downloadPercentLabel.Text = ((int) progress).ToString() + "%";
             downloadProgressBar.Progress = progress * 0.01;
@@ -522,10 +522,10 @@ namespace TorneLio
 
             if (result == delete)
             {
-                var action2 =
+                var confirmed =
                     await DisplayAlert("Borrar perfil", "¿Está seguro que desea borrar el perfil? * Todas las lecciones descargadas serán tambien eliminadas de su dispositivo.", "Borrar", "No");
 
-                if (action2)
+                if (confirmed)
                 {
                     DependencyService.Get<LocalData>().deleteProfile(_user.email, true);
                     await Navigation.PopAsync();

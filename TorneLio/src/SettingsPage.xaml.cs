@@ -89,11 +89,11 @@ namespace TorneLio
         private async void imgBtn_Clicked(object sender, EventArgs e)
         {
             ImageButton btn = (ImageButton)sender;
-            int id = int.Parse(btn.ClassId);
+            int index = int.Parse(btn.ClassId);
 
             // Valid only while _users still matches the buttons; loadProfiles rebuilds both
             // together, keeping the index in range.
-            EduSystemUser user = _users[id];
+            EduSystemUser user = _users[index];
 
             ConfirmConfig cconfig = new ConfirmConfig()
             {
