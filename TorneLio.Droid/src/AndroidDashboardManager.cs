@@ -17,11 +17,11 @@ namespace TorneLio.Droid
 
 			}
 			EduSystemUser currentUser = EduSystemUser.currentUser;
-			string _settingsPath = Environment.ExternalStorageDirectory.AbsolutePath;
-			string userDir = Path.Combine(Path.Combine(_settingsPath, currentUser.userFolder), "Dashboard.html");
-			if (File.Exists(userDir))
+			string storagePath = Environment.ExternalStorageDirectory.AbsolutePath;
+			string dashboardFile = Path.Combine(Path.Combine(storagePath, currentUser.userFolder), "Dashboard.html");
+			if (File.Exists(dashboardFile))
 			{
-				dash = File.ReadAllText(userDir, Encoding.UTF8);
+				dash = File.ReadAllText(dashboardFile, Encoding.UTF8);
 			}
 			return dash;
 		}
@@ -29,8 +29,8 @@ namespace TorneLio.Droid
 		public override void saveFileToDisk(string html)
 		{
 			EduSystemUser currentUser = EduSystemUser.currentUser;
-			string _settingsPath = Environment.ExternalStorageDirectory.AbsolutePath;
-			var path = Path.Combine(_settingsPath, currentUser.userFolder);
+			string storagePath = Environment.ExternalStorageDirectory.AbsolutePath;
+			var path = Path.Combine(storagePath, currentUser.userFolder);
 			string filepath = Path.Combine(path, "Dashboard.html");
 			if (!Directory.Exists(path))
 				Directory.CreateDirectory(path);

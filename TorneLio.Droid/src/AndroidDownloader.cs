@@ -34,25 +34,25 @@ namespace TorneLio.Droid
         {
             EduSystemUser user = EduSystemUser.currentUser;
 
-            string baseDownload = global::Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
-            string folderString = "downloads";
+            string storagePath = global::Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
+            string folderName = "downloads";
             switch (_currentDownloadItem.downloadType)
             {
                 case DownloadTypes.Types.Key:
-                    folderString = "keys";
+                    folderName = "keys";
                     break;
                 case DownloadTypes.Types.Overview:
-                    folderString = "overviews";
+                    folderName = "overviews";
                     break;
                 case DownloadTypes.Types.Summary:
-                    folderString = "summaries";
+                    folderName = "summaries";
                     break;
 
             }
 
             // Files land under storage root, then the user's folder, then a per-type folder; any
             // type not listed in the switch, the lesson included, goes to "downloads".
-            string folderPath = System.IO.Path.Combine(baseDownload, user.userFolder, folderString);
+            string folderPath = System.IO.Path.Combine(storagePath, user.userFolder, folderName);
             // A null id falls back to an empty name, so the path becomes the folder itself.
             string filePath = System.IO.Path.Combine(folderPath, _currentDownloadItem.id ?? "");
 

@@ -17,10 +17,7 @@ namespace TorneLio.Droid
         public bool CheckPermission(permissionResult permissionResultCallback)
         {
             mainActivity = MainActivity._activity;
-            var result = mainActivity.CheckAppPermissions(permissionResultCallback);
-            if(result)
-            return true;
-            return false;
+            return mainActivity.CheckAppPermissions(permissionResultCallback);
         }
     }
 }

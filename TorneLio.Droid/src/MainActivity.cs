@@ -55,7 +55,7 @@ namespace TorneLio.Droid
             WebView.SetWebContentsDebuggingEnabled(true);
             global::Xamarin.Forms.Forms.Init(this, savedInstanceState);
             Acr.UserDialogs.UserDialogs.Init(this);
-            LoadApplication((Xamarin.Forms.Application) new App());
+            LoadApplication(new App());
             Application.Current.On<Xamarin.Forms.PlatformConfiguration.Android>().UseWindowSoftInputModeAdjust(WindowSoftInputModeAdjust.Resize);
 
         }
@@ -85,13 +85,13 @@ namespace TorneLio.Droid
             if ((ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.WriteExternalStorage) != Permission.Granted)
                 && (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.ReadExternalStorage) != Permission.Granted))
             {
-                string[] PermissionsLocation =
+                string[] storagePermissions =
                 {
                     Android.Manifest.Permission.ReadExternalStorage,
                     Android.Manifest.Permission.WriteExternalStorage
                 };
 
-                ActivityCompat.RequestPermissions(this, PermissionsLocation, 1);
+                ActivityCompat.RequestPermissions(this, storagePermissions, 1);
                 // False means the answer arrives later through OnRequestPermissionsResult.
                 return false;
             }

@@ -14,7 +14,6 @@ namespace TorneLio.Droid.Renderers
     public class AndroidCustomWebView : WebViewRenderer
     {
         const string JavascriptFunction = "function invokeCSharpAction(data){jsBridge.invokeAction(data);}";
-        Context _context;
 
         public AndroidCustomWebView(Context context) : base(context)
         {
@@ -87,9 +86,9 @@ namespace TorneLio.Droid.Renderers
             Control.SetWebViewClient(new JavascriptWebViewClient($"javascript: {JavascriptFunction}"));
             Control.AddJavascriptInterface(new JSBridge(this), "jsBridge");
 
-            var _settingsPath = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
-            var tempPdf = System.IO.Path.Combine(_settingsPath, "temp.pdf");
-            var viewerUrl = "file://" + _settingsPath + "/web/viewer.html?file=../" + "temp.pdf";
+            var pdfjsFolder = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
+            var tempPdf = System.IO.Path.Combine(pdfjsFolder, "temp.pdf");
+            var viewerUrl = "file://" + pdfjsFolder + "/web/viewer.html?file=../" + "temp.pdf";
             Control.Settings.AllowUniversalAccessFromFileURLs = true;
             if (docFilePath.StartsWith("http"))
             {
@@ -106,10 +105,9 @@ namespace TorneLio.Droid.Renderers
                 return;
             }
 
-            docFilePath = docFilePath.Replace(EduSystemUser.currentUser.email, "FenvoRia/" + EduSystemUser.currentUser.email);
+            docFilePath = docFilePath.Replace(EduSystemUser.currentUser.email, Constants.APP_FOLDER + "/" + EduSystemUser.currentUser.email);
 
             System.IO.File.Copy(docFilePath, tempPdf, true);
-            var url = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
             Control.LoadUrl(viewerUrl);
         }
     }

@@ -48,19 +48,16 @@ namespace TorneLio.Droid.Renderers
 					if (args.Error != null)
 						return;
 					var filename = "temp.pdf";
-					var currentUser = EduSystemUser.currentUser;
-					string _settingsPath = Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
-					var path = _settingsPath;
-					string filepath = Path.Combine(path, filename);
-					if (!Directory.Exists(path))
-						Directory.CreateDirectory(path);
+					string pdfjsFolder = Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
+					string filepath = Path.Combine(pdfjsFolder, filename);
+					if (!Directory.Exists(pdfjsFolder))
+						Directory.CreateDirectory(pdfjsFolder);
 
 					System.IO.File.WriteAllBytes(filepath, args.Result);
 					
 
-					url = Environment.ExternalStorageDirectory.AbsolutePath;
 					this.Control.Settings.AllowUniversalAccessFromFileURLs = true;
-					url = "file://" + _settingsPath + "/web/viewer.html?file=../" + filename;
+					url = "file://" + pdfjsFolder + "/web/viewer.html?file=../" + filename;
 					this.Control.LoadUrl(url);
 
 				};
@@ -69,16 +66,15 @@ namespace TorneLio.Droid.Renderers
 			else
              if (url.StartsWith("/storage"))
 			{
-				var docFilePath = url.Replace(EduSystemUser.currentUser.email, "FenvoRia/" + EduSystemUser.currentUser.email);
+				var docFilePath = url.Replace(EduSystemUser.currentUser.email, Constants.APP_FOLDER + "/" + EduSystemUser.currentUser.email);
 				docFilePath = WebUtility.UrlDecode(docFilePath);
-				var _settingsPath = Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
+				var pdfjsFolder = Environment.ExternalStorageDirectory.AbsolutePath + "/pdfjs";
 				// The viewer's folder may not be unpacked yet (PreviewLesson does not wait for it).
-				Directory.CreateDirectory(_settingsPath);
+				Directory.CreateDirectory(pdfjsFolder);
 				File.Copy(docFilePath,
-				Path.Combine(_settingsPath, "temp.pdf"), true);
+				Path.Combine(pdfjsFolder, "temp.pdf"), true);
 				this.Control.Settings.AllowUniversalAccessFromFileURLs = true;
-				url = Environment.ExternalStorageDirectory.AbsolutePath;
-				this.Control.LoadUrl("file://" + _settingsPath + "/web/viewer.html?file=../" + "temp.pdf");
+				this.Control.LoadUrl("file://" + pdfjsFolder + "/web/viewer.html?file=../" + "temp.pdf");
 			}
 		}
 	}
