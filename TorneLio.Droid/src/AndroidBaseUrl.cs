@@ -19,14 +19,14 @@ namespace TorneLio.Droid
 
         public override string GetLocalUrl()
         {
-            var androidfile = global::Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
+            var storagePath = global::Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
             // Ensures a trailing slash so callers can append a relative path directly, e.g.
             // "/storage/emulated/0" becomes "/storage/emulated/0/".
-            if (!androidfile.EndsWith("/"))
+            if (!storagePath.EndsWith("/"))
             {
-                androidfile += "/";
+                storagePath += "/";
             }
-            return androidfile;
+            return storagePath;
         }
     }
 }

@@ -140,15 +140,15 @@ namespace TorneLio
         /// <param name="deleteZipFile">if true, will delete the zipfile after unzip.</param>
         public static void UnZipFiles(string zipPathAndFile, string outputFolder, string password, bool deleteZipFile = false)
         {
-            using (ZipInputStream s = new ZipInputStream(File.OpenRead(zipPathAndFile)))
+            using (ZipInputStream zipStream = new ZipInputStream(File.OpenRead(zipPathAndFile)))
             {
                 // An empty or null password leaves the stream unencrypted, so plain archives still
                 // open.
                 if (password != null && password != String.Empty)
-                    s.Password = password;
+                    zipStream.Password = password;
 
                 ZipEntry theEntry;
-                while ((theEntry = s.GetNextEntry()) != null)
+                while ((theEntry = zipStream.GetNextEntry()) != null)
                 {
                     string directoryName = outputFolder;
                     string fileName = Path.GetFileName(theEntry.Name);
@@ -173,12 +173,12 @@ namespace TorneLio
                         using (FileStream streamWriter = File.Create(fullPath))
                         {
                             int size = 2048;
-                            byte[] data = new byte[2048];
+                            byte[] data = new byte[size];
                             while (true)
                             {
                                 // Reads the current entry in 2048-byte chunks until the stream
                                 // reports 0 bytes for the end of that entry.
-                                size = s.Read(data, 0, data.Length);
+                                size = zipStream.Read(data, 0, data.Length);
                                 if (size > 0)
                                     streamWriter.Write(data, 0, size);
                                 else
