@@ -116,16 +116,16 @@ namespace TorneLio
             // instead.
             if (jsonString.StartsWith("[")) jsonString = jsonString.Substring(1, jsonString.Length - 2);
 
-            var obj = JToken.Parse(jsonString);
-            var email = (string)obj["email"];
+            var profile = JToken.Parse(jsonString);
+            var email = (string)profile["email"];
 
-            var profiles = Path.Combine(Path.Combine(getLocalPath(), Constants.APP_FOLDER), Constants.PROFILES_FILENAME);
-            if (!File.Exists(profiles))
+            var profilesFile = Path.Combine(Path.Combine(getLocalPath(), Constants.APP_FOLDER), Constants.PROFILES_FILENAME);
+            if (!File.Exists(profilesFile))
             {
-                File.WriteAllText(profiles, "[]", Encoding.UTF8);
+                File.WriteAllText(profilesFile, "[]", Encoding.UTF8);
             }
 
-            var json = File.ReadAllText(profiles, Encoding.UTF8);
+            var json = File.ReadAllText(profilesFile, Encoding.UTF8);
             // This is a plain substring test on the whole file, so an email that appears inside
             // another field or another address also sends the flow through deleteProfile.
             if (json.Contains(email))
@@ -142,7 +142,7 @@ namespace TorneLio
             if (json.Length > 1) json += ", ";
             json = json + jsonString + "]";
 
-            File.WriteAllText(profiles, json, Encoding.UTF8);
+            File.WriteAllText(profilesFile, json, Encoding.UTF8);
 
             return this.getProfile(email);
         }
@@ -150,17 +150,17 @@ namespace TorneLio
         internal void updateProfilePassword(EduSystemUser user)
         {
             var json = getProfilesJson();
-            var arr = JArray.Parse(json);
+            var profiles = JArray.Parse(json);
 
-            foreach(JToken us in arr) {
-                if((string)us["email"] == user.email)
+            foreach(JToken profile in profiles) {
+                if((string)profile["email"] == user.email)
                 {
-                    us["password"] = user.password;
+                    profile["password"] = user.password;
                     break;
                 }
             }
 
-            this.saveProfilesJson(arr.ToString());
+            this.saveProfilesJson(profiles.ToString());
         }
 
         public string deleteProfile(string email, bool eraseDownloads = false)
@@ -197,13 +197,13 @@ namespace TorneLio
         void saveProfilesJson(string json)
         {
 
-            var profiles = Path.Combine(Path.Combine(getLocalPath(), Constants.APP_FOLDER), Constants.PROFILES_FILENAME);
-            if (!File.Exists(profiles))
+            var profilesFile = Path.Combine(Path.Combine(getLocalPath(), Constants.APP_FOLDER), Constants.PROFILES_FILENAME);
+            if (!File.Exists(profilesFile))
             {
-                File.WriteAllText(profiles, "[]", Encoding.UTF8);
+                File.WriteAllText(profilesFile, "[]", Encoding.UTF8);
             }
 
-            File.WriteAllText(profiles, json, Encoding.UTF8);
+            File.WriteAllText(profilesFile, json, Encoding.UTF8);
 
         }
 
